@@ -1,0 +1,54 @@
+using Dissonance.Audio.Codecs;
+
+namespace LethalGuardPlus
+{
+    internal static class Validate
+    {
+        private static readonly int[] SampleRates = { 8000, 12000, 16000, 24000, 48000 };
+
+        public static string Codec(byte codec, uint frameSize, int sampleRate)
+        {
+            // Anything above Opus in the Codec enum counts as unknown, so the enum's ordering
+            // defines the valid range.
+            if (codec > (byte)Dissonance.Audio.Codecs.Codec.Opus)
+            {
+                return $"unknown codec={codec}";
+            }
+            // Bounds are 1 to MaxFrameSize inclusive.
+            if (frameSize == 0 || frameSize > Plugin.MaxFrameSize.Value)
+            {
+                // 0 is the one that actually breaks the game: Dissonance divides by zero
+                return $"FrameSize={frameSize} (limit {Plugin.MaxFrameSize.Value})";
+            }
+            // Exact match against the listed rates only.
+            if (System.Array.IndexOf(SampleRates, sampleRate) < 0)
+            {
+                return $"SampleRate={sampleRate}";
+            }
+            return null;
+        }
+
+        public static string Name(string name)
+        {
+            if (name == null)
+            {
+                return "name is null";
+            }
+            // Empty names pass, and only null and overlong names are rejected.
+            if (name.Length > Plugin.MaxNameLength.Value)
+            {
+                return $"name is {name.Length} characters (limit {Plugin.MaxNameLength.Value}): {Short(name)}";
+            }
+            return null;
+        }
+
+        // trims long values for log lines
+        public static string Short(string s)
+        {
+            if (s == null) { return "null"; }
+            // For example, a 100-character string is shown as its first 40 characters followed by
+            // "…(+60)".
+            return s.Length <= 40 ? s : s.Substring(0, 40) + $"…(+{s.Length - 40})";
+        }
+    }
+}
