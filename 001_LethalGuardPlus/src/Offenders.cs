@@ -29,7 +29,7 @@ namespace LethalGuardPlus
         /// Important lines may use the larger cap, so kicks and certain findings still get written
         /// after ordinary lines stop.
         /// </summary>
-        static readonly SessionBudget Budget = new SessionBudget(normalCap: 2000000, mustKeepCap: 3000000);
+        static readonly SessionBudget Budget = new SessionBudget(soft: 2000000, hard: 3000000);
         class Counter { public int Pending; public long Total; public DateTime LastLog; }
         const double SummaryIntervalSec = 5.0;
 

@@ -15,10 +15,10 @@ namespace LethalGuardPlus
                 return $"unknown codec={codec}";
             }
             // Bounds are 1 to MaxFrameSize inclusive.
-            if (frameSize == 0 || frameSize > Plugin.MaxFrameSize.Value)
+            if (frameSize == 0 || frameSize > Limits.MaxFrameSize)
             {
                 // 0 is the one that actually breaks the game: Dissonance divides by zero
-                return $"FrameSize={frameSize} (limit {Plugin.MaxFrameSize.Value})";
+                return $"FrameSize={frameSize} (limit {Limits.MaxFrameSize})";
             }
             // Exact match against the listed rates only.
             if (System.Array.IndexOf(SampleRates, sampleRate) < 0)
@@ -35,9 +35,9 @@ namespace LethalGuardPlus
                 return "name is null";
             }
             // Empty names pass, and only null and overlong names are rejected.
-            if (name.Length > Plugin.MaxNameLength.Value)
+            if (name.Length > Limits.MaxNameLength)
             {
-                return $"name is {name.Length} characters (limit {Plugin.MaxNameLength.Value}): {Short(name)}";
+                return $"name is {name.Length} characters (limit {Limits.MaxNameLength}): {Short(name)}";
             }
             return null;
         }

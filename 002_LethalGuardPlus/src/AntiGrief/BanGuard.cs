@@ -725,7 +725,7 @@ namespace LethalGuardPlus.AntiGrief
                 return;
             }
             RefreshNames();
-            var match = Seen.Resolve(target, limitToRecent: true, out var seen);
+            var match = Seen.Resolve(target, includeConnected: true, out var seen);
             BanEntry byNote = null;
             // The ban notes are searched only when no recent player matched at all; an ambiguous
             // recent match is reported as such.

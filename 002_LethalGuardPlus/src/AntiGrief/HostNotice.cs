@@ -58,7 +58,7 @@ namespace LethalGuardPlus.AntiGrief
                 // The protection line is passed whether notices are off, letting ProtectedNotice
                 // decide.
                 if (HUDManager.Instance != null && Protected.ShouldShow(now, Plugin.NoticeLevel.Value == NoticeLevel.Off))
-                    Local(ProtectedNotice.Text("LethalGuard+", "2.0.3"));
+                    Local(ProtectedNotice.Text(Plugin.Name, Plugin.Version));
             }
             catch (Exception e)
             {

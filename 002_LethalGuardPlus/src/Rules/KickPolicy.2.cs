@@ -47,6 +47,9 @@ namespace LethalGuardPlus.Rules
         Other,
         ServerRpc,
         Custom,
+        Unknown,
+        ConnectionRequest,
+        Proxy,
     }
 
     /// <summary>What to do with a sender who claims a blacklisted name.</summary>

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using HarmonyLib;
+using StandIn;
+using Xunit;
+
+// The plugin's patches and the stand-in host are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LethalGuardPlus.Tests
+{
+    // Starts the plugin the way the loader does, in a fresh BepInEx folder.
+    internal static class TestHost
+    {
+        static bool _default;
+
+        public static string Root { get; private set; }
+
+        public static string ConfigFile => Path.Combine(Root, "config", "lethalguardplus.beta.cfg");
+
+        // A fresh start: every patch removed, a new BepInEx folder holding the given files
+        // (relative path, text), then the given plugins loaded before this one.
+        public static void Start(IDictionary<string, string> files = null, params Type[] loadFirst)
+        {
+            new Harmony("tests").UnpatchAll();
+            Chainloader.PluginInfos.Clear();
+            Root = Path.Combine(Path.GetTempPath(), "lgp-tests", Guid.NewGuid().ToString("N"), "BepInEx");
+            Paths.SetRoot(Root);
+            foreach (var file in files ?? new Dictionary<string, string>())
+                File.WriteAllText(Path.Combine(Root, file.Key), file.Value);
+            foreach (var type in loadFirst) Chainloader.Load(type);
+            Chainloader.Load(typeof(Plugin));
+            _default = files == null && loadFirst.Length == 0;
+        }
+
+        public static void Default()
+        {
+            if (!_default) Start();
+        }
+    }
+
+    // A test in a lobby this host runs with the plugin at its defaults; the host leaves the
+    // lobby at the end, which clears the guards' per-lobby state.
+    public abstract class LobbyTest : IDisposable
+    {
+        static ulong _lastSteamId = 76561198100000000;
+        readonly int _logMark;
+
+        protected LobbyTest()
+        {
+            TestHost.Default();
+            _logMark = ManualLogSource.Lines.Count;
+            Host = Host.StartLobby();
+        }
+
+        protected Host Host { get; }
+
+        protected static ulong NewSteamId() => ++_lastSteamId;
+
+        protected RemoteClient Join(string name = "Crewmate") => Host.Join(NewSteamId(), name);
+
+        // BepInEx log lines written since the test began.
+        protected List<string> Log => ManualLogSource.Lines.Skip(_logMark).ToList();
+
+        protected bool Reported(RemoteClient client, string rule) =>
+            Log.Any(l => l.Contains("[HOST] " + rule + " ") && l.Contains("clientId=" + client.ClientId + " "));
+
+        protected string SessionLog => File.ReadAllText(Path.Combine(TestHost.Root, "LethalGuardPlus.log"));
+
+        public void Dispose() => GameNetworkManager.Instance.Disconnect();
+    }
+}
