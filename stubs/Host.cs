@@ -167,35 +167,34 @@ namespace StandIn
             Terminal.terminalNodes.terminalNodes.Add(new TerminalNode { buyVehicleIndex = 0, itemCost = 370 });
         }
 
-        // A client joins the way the game's clients do: its connection is accepted (or refused)
-        // at the transport, it sends its connection request ("version,steamId" unless another
-        // payload is given) and, once it has a player, names it with its Steam id. Null when
-        // the transport refused the connection.
+        // A client's connection reaches the transport, which accepts it (or refuses it: null),
+        // and the client waits for approval.
+        public RemoteClient Connect(ulong steamId, string name)
+        {
+            var opened = SteamNetworkingSockets.Open(steamId, name);
+            if (!(Network.NetworkConfig.NetworkTransport is FacepunchTransport steam))
+                return new RemoteClient(this, steamId, ((UnityTransport)Network.NetworkConfig.NetworkTransport).Connect(), null);
+            ISocketManager sockets = steam;
+            sockets.OnConnecting(opened, SteamNetworkingSockets.InfoOf(opened));
+            if (SteamNetworkingSockets.InfoOf(opened).State != ConnectionState.Connected) return null;
+            sockets.OnConnected(opened, SteamNetworkingSockets.InfoOf(opened));
+            return new RemoteClient(this, steamId, NetworkConnectionManager.LastClientId, opened);
+        }
+
+        // A client joins the way the game's clients do: it connects, sends its connection request
+        // ("version,steamId" unless another payload is given) and, once it has a player, names
+        // it with its Steam id. Null when the transport refused the connection.
         public RemoteClient Join(ulong steamId, string name, string payload = null)
         {
-            ulong clientId;
-            Connection? connection = null;
-            if (Network.NetworkConfig.NetworkTransport is FacepunchTransport steam)
-            {
-                var opened = SteamNetworkingSockets.Open(steamId, name);
-                ISocketManager sockets = steam;
-                sockets.OnConnecting(opened, SteamNetworkingSockets.InfoOf(opened));
-                if (SteamNetworkingSockets.InfoOf(opened).State != ConnectionState.Connected) return null;
-                sockets.OnConnected(opened, SteamNetworkingSockets.InfoOf(opened));
-                connection = opened;
-                clientId = NetworkConnectionManager.LastClientId;
-            }
-            else
-            {
-                SteamNetworkingSockets.Open(steamId, name);
-                clientId = ((UnityTransport)Network.NetworkConfig.NetworkTransport).Connect();
-            }
-            var client = new RemoteClient(this, steamId, clientId, connection);
+            var client = Connect(steamId, name);
             var version = GameNetworkManager.Instance.gameVersionNum;
-            client.SendBatch(ClientWire.Batch((ClientWire.ConnectionRequest, ClientWire.ConnectionRequestBody(payload ?? version + "," + steamId))));
-            if (client.Player != null) client.Send(client.Player, "SendNewPlayerValuesServerRpc", steamId);
+            client?.SendBatch(ClientWire.Batch((ClientWire.ConnectionRequest, ClientWire.ConnectionRequestBody(payload ?? version + "," + steamId))));
+            if (client?.Player != null) client.Send(client.Player, "SendNewPlayerValuesServerRpc", steamId);
             return client;
         }
+
+        // The transport hands the host a batch of messages from a client.
+        public void Receive(ulong clientId, byte[] batch) => Network.MessageManager.HandleIncomingData(clientId, new ArraySegment<byte>(batch));
 
         // The host types a line into its chat box and presses enter.
         public void TypeChat(string text)
@@ -234,7 +233,7 @@ namespace StandIn
         public void SendVoice(byte[] packet) =>
             SendBatch(ClientWire.Batch((ClientWire.Named, ClientWire.NamedBody(NfgoServer.MessageName, ClientWire.Concat(ClientWire.Values((uint)packet.Length), packet)))));
 
-        public void SendBatch(byte[] batch) => _host.Network.MessageManager.HandleIncomingData(ClientId, new ArraySegment<byte>(batch));
+        public void SendBatch(byte[] batch) => _host.Receive(ClientId, batch);
 
         // The client closes its connection.
         public void Leave()

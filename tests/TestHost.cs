@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using StandIn;
@@ -44,6 +45,23 @@ namespace LethalGuardPlus.Tests
         }
     }
 
+    // A setting changed for the length of a using block.
+    internal sealed class Setting : IDisposable
+    {
+        readonly Action _restore;
+
+        Setting(Action restore) => _restore = restore;
+
+        public static Setting Of<T>(ConfigEntry<T> entry, T value)
+        {
+            var old = entry.Value;
+            entry.Value = value;
+            return new Setting(() => entry.Value = old);
+        }
+
+        public void Dispose() => _restore();
+    }
+
     // A test in a lobby this host runs with the plugin at its defaults; the host leaves the
     // lobby at the end, which clears the guards' per-lobby state.
     public abstract class LobbyTest : IDisposable
@@ -66,6 +84,9 @@ namespace LethalGuardPlus.Tests
 
         // BepInEx log lines written since the test began.
         protected List<string> Log => ManualLogSource.Lines.Skip(_logMark).ToList();
+
+        // The host's chat without the plugin's own notices.
+        protected List<string> Said => Host.Chat.Where(l => !l.Contains("[LG+]")).ToList();
 
         protected bool Reported(RemoteClient client, string rule) =>
             Log.Any(l => l.Contains("[HOST] " + rule + " ") && l.Contains("clientId=" + client.ClientId + " "));
