@@ -122,8 +122,9 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
+            // It runs at once to its first yield, then on in later frames.
             var coroutine = new Coroutine(routine);
-            Engine.Coroutines.Add(coroutine);
+            if (routine.MoveNext()) Engine.Coroutines.Add(coroutine);
             return coroutine;
         }
     }

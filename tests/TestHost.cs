@@ -69,11 +69,11 @@ namespace LethalGuardPlus.Tests
         static ulong _lastSteamId = 76561198100000000;
         readonly int _logMark;
 
-        protected LobbyTest()
+        protected LobbyTest(int slots = 6)
         {
             TestHost.Default();
             _logMark = ManualLogSource.Lines.Count;
-            Host = Host.StartLobby();
+            Host = Host.StartLobby(slots);
         }
 
         protected Host Host { get; }
@@ -90,6 +90,9 @@ namespace LethalGuardPlus.Tests
 
         protected bool Reported(RemoteClient client, string rule) =>
             Log.Any(l => l.Contains("[HOST] " + rule + " ") && l.Contains("clientId=" + client.ClientId + " "));
+
+        // ClientRpcs the host has sent since the lobby began.
+        protected List<string> SentToClients => Host.Network.SentClientRpcs;
 
         protected string SessionLog => File.ReadAllText(Path.Combine(TestHost.Root, "LethalGuardPlus.log"));
 
