@@ -69,9 +69,11 @@ namespace LethalGuardPlus.Tests
         static ulong _lastSteamId = 76561198100000000;
         readonly int _logMark;
 
-        protected LobbyTest(int slots = 6)
+        // A fresh lobby, with the plugin freshly started when asked.
+        protected LobbyTest(int slots = 6, bool fresh = false)
         {
-            TestHost.Default();
+            if (fresh) TestHost.Start();
+            else TestHost.Default();
             _logMark = ManualLogSource.Lines.Count;
             Host = Host.StartLobby(slots);
         }
