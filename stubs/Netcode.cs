@@ -135,12 +135,8 @@ namespace Unity.Netcode
         }
     }
 
-    public static class BytePacker
+    internal static class BytePacker
     {
-        public static void WriteValueBitPacked(FastBufferWriter writer, ulong value) => writer.WriteBytesSafe(Pack(value, 4, 9));
-        public static void WriteValueBitPacked(FastBufferWriter writer, uint value) => writer.WriteBytesSafe(Pack(value, 3, 5));
-        public static void WriteValueBitPacked(FastBufferWriter writer, ushort value) => writer.WriteBytesSafe(Pack(value, 2, 3));
-
         internal static byte[] Pack(ulong value, int lengthBits, int wholeLength)
         {
             int count = 1;
@@ -188,15 +184,7 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
 
-        public NetworkObject NetworkObject
-        {
-            get
-            {
-                for (var t = transform; t != null; t = t.parent)
-                    if (t.GetComponent<NetworkObject>() is NetworkObject found) return found;
-                return null;
-            }
-        }
+        public NetworkObject NetworkObject => GetComponent<NetworkObject>();
 
         protected virtual void __initializeRpcs() { }
 
@@ -256,14 +244,7 @@ namespace Unity.Netcode
             IsSpawned = true;
             spawn.SpawnedObjects[NetworkObjectId] = this;
             ChildNetworkBehaviours.Clear();
-            Collect(gameObject);
-        }
-
-        void Collect(GameObject o)
-        {
-            foreach (var c in o.Components)
-                if (c is NetworkBehaviour b) ChildNetworkBehaviours.Add(b);
-            foreach (var child in o.transform.Children) Collect(child.gameObject);
+            ChildNetworkBehaviours.AddRange(gameObject.Components.OfType<NetworkBehaviour>());
         }
 
         public void Despawn(bool destroy = true)

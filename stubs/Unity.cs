@@ -65,18 +65,8 @@ namespace UnityEngine
             return null;
         }
 
-        // This object first, then its children, depth first.
-        public T GetComponentInChildren<T>() where T : class
-        {
-            var own = GetComponent<T>();
-            if (own != null) return own;
-            foreach (var child in transform.Children)
-            {
-                var found = child.gameObject.GetComponentInChildren<T>();
-                if (found != null) return found;
-            }
-            return null;
-        }
+        // The stand-in's objects have no children, so this is the object's own component.
+        public T GetComponentInChildren<T>() where T : class => GetComponent<T>();
 
         internal IEnumerable<Component> Components => _components;
     }
@@ -89,26 +79,11 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
     }
 
-    // World position and rotation only: a parent gives the hierarchy that
-    // GetComponentInChildren walks, not a frame of reference.
+    // A world position and rotation.
     public class Transform : Component
     {
-        Transform _parent;
-        internal readonly List<Transform> Children = new List<Transform>();
-
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-
-        public Transform parent
-        {
-            get => _parent;
-            set
-            {
-                _parent?.Children.Remove(this);
-                _parent = value;
-                _parent?.Children.Add(this);
-            }
-        }
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
     }
@@ -142,7 +117,7 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3 zero => new Vector3(0, 0, 0);
-        public float magnitude => (float)Math.Sqrt((double)x * x + (double)y * y + (double)z * z);
+        float magnitude => (float)Math.Sqrt((double)x * x + (double)y * y + (double)z * z);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -287,19 +262,19 @@ namespace StandIn
     // The engine's frame loop and clock, driven by the host.
     public static class Engine
     {
-        internal static readonly List<Object> Live = new List<Object>();
+        internal static readonly List<Component> Live = new List<Component>();
         internal static readonly HashSet<Object> Persistent = new HashSet<Object>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         static readonly HashSet<Object> Started = new HashSet<Object>();
 
         public static float Clock { get; private set; } = 1f;
 
-        internal static void Add(Object o) => Live.Add(o);
+        internal static void Add(Component c) => Live.Add(c);
 
         // Unloads the scene: everything not kept by DontDestroyOnLoad goes, with its coroutines.
         public static void LoadScene()
         {
-            Live.RemoveAll(o => !Persistent.Contains(o is Component c ? c.gameObject : o) && !Persistent.Contains(o));
+            Live.RemoveAll(c => !Persistent.Contains(c.gameObject));
             Coroutines.Clear();
         }
 
