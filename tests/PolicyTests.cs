@@ -103,7 +103,8 @@ namespace LethalGuardPlus.Tests
             ulong id = NewSteamId();
             Offend(Host.Join(id, "Repeat"), Host);
             Assert.Null(Host.Join(id, "Repeat"));
-            Assert.Contains(Log, l => l.Contains("[HOST] LEVER-START-EARLY") && l.Contains("kicked=yes"));
+            Assert.Contains(Log, l => l.Contains("[HOST] LEVER-START-EARLY") && l.Contains($"steamId={id} name=\"Repeat\"")
+                && l.Contains("kicked=yes"));
             Assert.True(Noticed("<color=#ff4a4a><b>[LG+]</b></color> <color=#f2f2f2>Repeat removed — forced game start"));
             Assert.Contains(File.ReadAllLines(StrikesFile), l => l.StartsWith(id + " ") && l.Contains("rule=LEVER-START-EARLY"));
 

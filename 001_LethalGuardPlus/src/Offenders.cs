@@ -88,8 +88,9 @@ namespace LethalGuardPlus
 
         public static void Report(ulong clientId, string rule, string detail)
         {
-            var kicked = BanGuard.OnReport(clientId, rule, out var notify);
+            // Described before OnReport, which may kick the player and empty its slot.
             var who = Describe(clientId);
+            var kicked = BanGuard.OnReport(clientId, rule, out var notify);
             var grade = RuleGrades.Of(rule);
             Emit($"{clientId}|{rule}",
                 $"[HOST] {rule} ({RuleGrades.Label(grade)}) | {who} | {detail} | kicked={(kicked ? "yes" : "no")}",
