@@ -94,8 +94,8 @@ namespace StandIn
                 Round.allPlayerScripts[i] = Scene.Spawn<PlayerControllerB>("Player" + i, new Vector3(i, 0, 0));
             Round.levels = new[]
             {
-                new SelectableLevel { PlanetName = "41 Experimentation" }, new SelectableLevel { PlanetName = "220 Assurance" },
-                new SelectableLevel { PlanetName = "85 Rend" },
+                new SelectableLevel { PlanetName = "1 Alpha" }, new SelectableLevel { PlanetName = "2 Beta" },
+                new SelectableLevel { PlanetName = "3 Gamma" },
             };
             Round.shipLandingScrapAudio = Scene.Add<AudioSource>("ScrapLandingAudio");
             Round.shipInnerRoomBounds = Scene.Add<Collider>("ShipInnerRoom");
@@ -131,13 +131,13 @@ namespace StandIn
                 new Item { itemName = "Shovel", creditsWorth = 30 },
             };
             Terminal.itemSalesPercentages = new[] { 100, 100, 50 };
-            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Company Cruiser", creditsWorth = 370 } };
+            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Truck", creditsWorth = 370 } };
             Terminal.syncedAudios = new[] { new AudioClip(), new AudioClip(), new AudioClip() };
 
             var terminalFurniture = Terminal.gameObject.AddComponent<PlaceableShipObject>();
             terminalFurniture.parentObject = Terminal;
             terminalFurniture.unlockableID = 0;
-            var lights = Scene.Add<NetworkObject>("Cozy lights", new Vector3(-3, 0, 0));
+            var lights = Scene.Add<NetworkObject>("Lamp", new Vector3(-3, 0, 0));
             Furniture = lights.gameObject.AddComponent<PlaceableShipObject>();
             Furniture.unlockableID = 1;
             lights.Spawn();
@@ -150,7 +150,7 @@ namespace StandIn
             Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Terminal" });
             Round.unlockablesList.unlockables.Add(new UnlockableItem
             {
-                unlockableName = "Cozy lights",
+                unlockableName = "Lamp",
                 shopSelectionNode = new TerminalNode { shipUnlockableID = 1, buyUnlockable = true, itemCost = 140 },
             });
             var route = new TerminalKeyword { compatibleNouns = new CompatibleNoun[3] };

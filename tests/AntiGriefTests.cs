@@ -96,7 +96,7 @@ namespace LethalGuardPlus.Tests
 
     public class FurnitureTests : LobbyTest
     {
-        NetworkObjectReference Lights => Host.Furniture.GetComponent<NetworkObject>();
+        NetworkObjectReference Lamp => Host.Furniture.GetComponent<NetworkObject>();
 
         [Fact]
         public void PlacementsAreCheckedForMoverStateTiltDistanceRoomAndRate()
@@ -107,27 +107,27 @@ namespace LethalGuardPlus.Tests
             void Place(Vector3 position, Vector3 rotation, NetworkObjectReference piece) =>
                 client.Send(Host.BuildMode, "PlaceShipObjectServerRpc", position, rotation, piece, slot);
 
-            Place(near, new Vector3(0, 90, 0), Lights);
+            Place(near, new Vector3(0, 90, 0), Lamp);
             Assert.Equal(near.x, Host.Furniture.transform.position.x);
 
             var moved = near + new Vector3(0, 0, 1);
-            Place(moved, Vector3.zero, Lights);
+            Place(moved, Vector3.zero, Lamp);
             Engine.Frame(1f);
-            Place(moved, new Vector3(3, 0, 0), Lights);
-            Place(client.Player.transform.position + new Vector3(7, 0, 0), Vector3.zero, Lights);
+            Place(moved, new Vector3(3, 0, 0), Lamp);
+            Place(client.Player.transform.position + new Vector3(7, 0, 0), Vector3.zero, Lamp);
             Place(client.Player.transform.position + new Vector3(0, 0, 5), Vector3.zero, Host.Terminal.NetworkObject);
             Host.Round.shipAnimator.Play("ShipLeaving");
-            Place(moved, Vector3.zero, Lights);
+            Place(moved, Vector3.zero, Lamp);
             Host.Round.shipAnimator.Play("ShipIdle");
             client.Player.isPlayerDead = true;
-            Place(moved, Vector3.zero, Lights);
+            Place(moved, Vector3.zero, Lamp);
             Assert.Equal(near.z, Host.Furniture.transform.position.z);
             foreach (var rule in new[] { "FURNITURE-RATE", "FURNITURE-ANGLE", "FURNITURE-DISTANCE", "FURNITURE-TERMINAL-ROOM",
                 "FURNITURE-NOT-IDLE", "FURNITURE-DEAD" })
                 Assert.True(Reported(client, rule), rule);
 
             client.Player.isPlayerDead = false;
-            client.Send(Host.BuildMode, "PlaceShipObjectServerRpc", moved, Vector3.zero, Lights, slot + 1);
+            client.Send(Host.BuildMode, "PlaceShipObjectServerRpc", moved, Vector3.zero, Lamp, slot + 1);
             Assert.True(Reported(client, "FURNITURE-IDENTITY"));
         }
 
@@ -135,11 +135,11 @@ namespace LethalGuardPlus.Tests
         public void StoringIsOnlyForTheSendersOwnName()
         {
             var client = Join();
-            client.Send(Host.BuildMode, "StoreObjectServerRpc", Lights, 0);
+            client.Send(Host.BuildMode, "StoreObjectServerRpc", Lamp, 0);
             Assert.False(Host.Round.unlockablesList.unlockables[1].inStorage);
             Assert.True(Reported(client, "FURNITURE-STORE-IDENTITY"));
             var honest = Join();
-            honest.Send(Host.BuildMode, "StoreObjectServerRpc", Lights, (int)honest.Player.playerClientId);
+            honest.Send(Host.BuildMode, "StoreObjectServerRpc", Lamp, (int)honest.Player.playerClientId);
             Assert.True(Host.Round.unlockablesList.unlockables[1].inStorage);
         }
     }
