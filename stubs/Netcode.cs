@@ -73,7 +73,7 @@ namespace Unity.Netcode
         }
     }
 
-    // Copies share one buffer; writing past the size given at construction fails.
+    // Copies share one buffer; writing past the larger of its size and maxSize fails.
     public struct FastBufferWriter : IDisposable
     {
         public struct ForPrimitives { }
