@@ -39,6 +39,9 @@ namespace StandIn
     {
         public const ulong HostSteamId = 76561190000000001;
 
+        // Steam gives each new lobby its own id.
+        static ulong _lastLobbyId = HostSteamId + 1000;
+
         public NetworkManager Network { get; private set; }
         public NfgoServer Voice { get; private set; }
         public StartOfRound Round { get; private set; }
@@ -82,7 +85,7 @@ namespace StandIn
             self.playerSteamId = HostSteamId;
             self.playerUsername = "Host";
             game.localPlayerController = self;
-            game.SteamMatchmaking_OnLobbyCreated(Result.OK, new Steamworks.Data.Lobby(HostSteamId + 1000));
+            game.SteamMatchmaking_OnLobbyCreated(Result.OK, new Steamworks.Data.Lobby(++_lastLobbyId));
             return host;
         }
 

@@ -475,14 +475,19 @@ namespace Unity.Netcode
         // then each message as its bit-packed type and size and that many bytes.
         internal void HandleIncomingData(ulong clientId, ArraySegment<byte> data)
         {
+            // A batch shorter than its header, with another magic or with a total other than the
+            // bytes received is dropped; reading stops at a message larger than what remains.
+            if (data.Count < BatchHeaderSize) return;
             var reader = new FastBufferReader(data, Allocator.None);
             var header = reader.Take(BatchHeaderSize);
-            if (BinaryPrimitives.ReadUInt16LittleEndian(header) != BatchMagic) return;
+            if (BinaryPrimitives.ReadUInt16LittleEndian(header) != BatchMagic
+                || BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4)) != data.Count) return;
             int count = BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(2));
             for (int i = 0; i < count; i++)
             {
                 ByteUnpacker.ReadValueBitPacked(reader, out uint type);
                 ByteUnpacker.ReadValueBitPacked(reader, out uint size);
+                if (size > reader.Length - reader.Position) return;
                 var body = reader.Take((int)size);
                 HandleMessage(new NetworkMessageHeader { MessageType = type, MessageSize = size },
                     new FastBufferReader(body, Allocator.None), clientId);

@@ -47,8 +47,10 @@ namespace UnityEngine
         // Adding a component runs its Awake, as Unity does.
         public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
 
+        // A GameObject has exactly one Transform: adding one gives the object's own.
         public Component AddComponent(Type type)
         {
+            if (type == typeof(Transform) && transform != null) return transform;
             var component = (Component)Activator.CreateInstance(type);
             component.gameObject = this;
             component.name = name;

@@ -501,6 +501,11 @@ namespace LethalGuardPlus.Tests
                 client.Send(player, "ThrowObjectServerRpc", (NetworkObjectReference)near.NetworkObject, true, new Vector3(3, 0, 0));
                 Assert.Null(near.playerHeldBy);
                 Assert.Equal(3, near.transform.position.x);
+                // Outside the elevator the point is in the props container's frame.
+                client.Send(player, "GrabObjectServerRpc", (NetworkObjectReference)near.NetworkObject);
+                client.Send(player, "ThrowObjectServerRpc", (NetworkObjectReference)near.NetworkObject, false, new Vector3(3, 100, 0));
+                Assert.Null(near.playerHeldBy);
+                Assert.Equal(0, near.transform.position.y);
 
                 var bag = Scene.Spawn<BeltBagItem>("Belt bag", player.transform.position);
                 client.Send(bag, "TryAddObjectToBagServerRpc", (NetworkObjectReference)far.NetworkObject);
