@@ -338,6 +338,11 @@ namespace LethalGuardPlus.Tests
             thief.Send(Host.Terminal, "BuyItemsServerRpc", new[] { 9 }, 0, 1);
             Assert.Equal(credits - 27, Host.Terminal.groupCredits);
             Assert.True(Reported(thief, "SHOP-INDEX"));
+
+            // A claimed total above the host's, for a piece with no price or a free moon, would raise the credits.
+            client.Send(Host.Round, "BuyShipUnlockableServerRpc", 0, credits + 1000);
+            client.Send(Host.Round, "ChangeLevelServerRpc", 1, credits + 1000);
+            Assert.Equal(credits - 27, Host.Terminal.groupCredits);
         }
     }
 

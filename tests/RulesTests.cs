@@ -237,7 +237,7 @@ namespace LethalGuardPlus.Tests
         [Fact]
         public void PricesSlotsAndCountersHoldTheirBounds()
         {
-            Assert.Null(CreditRules.CheckSpend(-50, 10, false));
+            Assert.Equal("CREDIT-FREE", CreditRules.CheckSpend(-50, 10, true));
             Assert.Null(CreditRules.CheckSpend(0, 10, true));
             Assert.Null(CreditRules.CheckSpend(10, 10, false));
             Assert.Equal("CREDIT-OVERSPEND", CreditRules.CheckSpend(11, 10, false));

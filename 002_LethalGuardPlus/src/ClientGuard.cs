@@ -53,13 +53,12 @@ namespace LethalGuardPlus
             long now = Environment.TickCount;
             lock (Lock)
             {
-                // A name that has not been seen yet gets the default tuple (0, 0). The window
-                // check below then starts it a fresh window.
-                FrameRates.TryGetValue(name, out var c);
+                // A name that has not been seen yet starts a fresh window.
+                var seen = FrameRates.TryGetValue(name, out var c);
                 // Tumbling window: for example, with a window starting at 5000, a frame at 5999
                 // still counts in it and a frame at 6000 resets the count to 0 before it is
-                // incremented.
-                if (now - c.window >= 1000) { c = (now, 0); }
+                // incremented. The difference is taken in 32 bits, as the tick count wraps.
+                if (!seen || (int)(now - c.window) >= 1000) { c = (now, 0); }
                 c.count++;
                 // The tuple is a value type, so it must be written back or the increment is lost.
                 FrameRates[name] = c;

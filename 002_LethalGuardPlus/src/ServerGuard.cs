@@ -300,7 +300,7 @@ namespace LethalGuardPlus
             {
                 Rates[sender] = rate = new Rate { WindowStart = now };
             }
-            if (now - rate.WindowStart >= 1000)
+            if ((int)(now - rate.WindowStart) >= 1000)
             {
                 rate.WindowStart = now;
                 rate.Count = 0;

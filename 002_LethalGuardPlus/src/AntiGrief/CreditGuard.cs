@@ -188,12 +188,13 @@ namespace LethalGuardPlus.AntiGrief
 
         private static bool Check(ulong sender, int spent, List<int> costs, string detail, Terminal terminal)
         {
-            // Unknown price, including a scan still throttled: the purchase goes through and is
-            // only sampled.
+            // Unknown price, including a scan still throttled: the purchase is sampled, and the
+            // spend is held to the host's credit total.
             if (costs == null || costs.Count == 0)
             {
                 Offenders.Sample("CREDIT-PRICE-SAMPLE", detail + " (price unknown) sender=" + Offenders.Describe(sender));
-                return true;
+                var unpriced = CreditRules.CheckSpend(spent, terminal.groupCredits, true);
+                return unpriced == null || Reject(sender, unpriced, detail, terminal);
             }
             var max = 0;
             var min = int.MaxValue;

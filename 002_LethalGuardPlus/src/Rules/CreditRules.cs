@@ -6,13 +6,12 @@ namespace LethalGuardPlus.Rules
     internal static class CreditRules
     {
         /// <summary>
-        /// Null when legal, else the diagnostic. A negative spend is a refund; a spend of zero is
-        /// only legal when the purchase may be free.
+        /// Null when legal, else the diagnostic. A negative spend would raise the credits, which no
+        /// purchase does; a spend of zero is only legal when the purchase may be free.
         /// </summary>
         public static string CheckSpend(int spent, int maxPrice, bool mayBeFree)
         {
-            // Any negative spend passes as a refund, with no lower limit.
-            if (spent < 0) return null;                 // refund
+            if (spent < 0) return "CREDIT-FREE";
             if (spent == 0 && !mayBeFree) return "CREDIT-FREE";
             // Spending exactly the maximum price is allowed.
             return spent > maxPrice ? "CREDIT-OVERSPEND" : null;
