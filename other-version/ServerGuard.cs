@@ -276,17 +276,17 @@ namespace LethalGuardPlus
             {
                 inner.U8();
             }
-            ushort arq = inner.U16();
+            ushort claimedId = inner.U16();
 
             // the declared sender of relayed voice or text must be the connection's own player
             rule = type == MsgType.VoiceData ? "SPOOFED-VOICE" : "SPOOFED-TEXT";
             if (!TryGetOwner(server, sender, out ushort realId, out _))
             {
-                return $"relaying {type} before handshake (sender id={arq})";
+                return $"relaying {type} before handshake (sender id={claimedId})";
             }
-            if (arq != realId)
+            if (claimedId != realId)
             {
-                return $"{type} on behalf of another player: sender id={arq} (own id={realId})";
+                return $"{type} on behalf of another player: sender id={claimedId} (own id={realId})";
             }
             return null;
         }

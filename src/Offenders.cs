@@ -184,10 +184,10 @@ namespace LethalGuardPlus
         {
             try
             {
-                var ps = StartOfRound.Instance;
-                if (ps != null && ps.allPlayerScripts != null)
+                var round = StartOfRound.Instance;
+                if (round != null && round.allPlayerScripts != null)
                 {
-                    foreach (var p in ps.allPlayerScripts)
+                    foreach (var p in round.allPlayerScripts)
                     {
                         if (p == null || p.actualClientId != clientId) continue;
                         // Slots that are neither controlled nor dead are skipped, so an empty slot

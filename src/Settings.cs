@@ -21,15 +21,15 @@ namespace LethalGuardPlus
 		{
 		    // Both lists are filled before any warning, so a duplicate bad entry is logged once
 		    // through Distinct.
-		    var bad     = new List<string>();
-		    var bad2    = new List<string>();
+		    var badIds   = new List<string>();
+		    var badRules = new List<string>();
 		    // Each set is replaced whole, so readers see either the old list or the new one.
-		    Trusted = KickPolicy.ParseSteamIds(Plugin.TrustedPlayers.Value, bad);
+		    Trusted = KickPolicy.ParseSteamIds(Plugin.TrustedPlayers.Value, badIds);
 		    // Both rule lists share one error list, so a bad name in both is warned once.
-		    Never   = KickPolicy.ParseRules(Plugin.NeverKickRules.Value, bad2);
-		    Always  = KickPolicy.ParseRules(Plugin.AlwaysKickRules.Value, bad2);
-		    foreach (var s in bad.Distinct()) { Plugin.Log.LogWarning("Config: invalid SteamID ignored: " + Offenders.Clean(s)); }
-		    foreach (var s in bad2.Distinct()) { Plugin.Log.LogWarning("Config: unknown rule name ignored: " + Offenders.Clean(s)); }
+		    Never   = KickPolicy.ParseRules(Plugin.NeverKickRules.Value, badRules);
+		    Always  = KickPolicy.ParseRules(Plugin.AlwaysKickRules.Value, badRules);
+		    foreach (var s in badIds.Distinct()) { Plugin.Log.LogWarning("Config: invalid SteamID ignored: " + Offenders.Clean(s)); }
+		    foreach (var s in badRules.Distinct()) { Plugin.Log.LogWarning("Config: unknown rule name ignored: " + Offenders.Clean(s)); }
 		}
 		catch (Exception e)
 		{

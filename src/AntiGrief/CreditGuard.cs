@@ -173,10 +173,10 @@ namespace LethalGuardPlus.AntiGrief
                         fullCost = Math.Max(fullCost, cost);
                 // && binds tighter than ||. The purchase counts as free if the warranty is both
                 // used and held by the host, or if the price is 0.
-                var skyTool = useWarranty && __instance.hasWarrantyTicket || fullCost == 0;
+                var mayBeFree = useWarranty && __instance.hasWarrantyTicket || fullCost == 0;
                 var detail = $"BuyVehicle {Offenders.Clean(vehicles[vehicleID].vehicleDisplayName)} spent={spent} full={fullCost} " +
                              $"useWarranty={useWarranty} hostWarranty={__instance.hasWarrantyTicket}";
-                var violation = CreditRules.CheckSpend(spent, fullCost, skyTool);
+                var violation = CreditRules.CheckSpend(spent, fullCost, mayBeFree);
                 return violation == null || Reject(sender, violation, detail, __instance);
             }
             catch (Exception e)

@@ -65,10 +65,10 @@ namespace LethalGuardPlus.AntiGrief
                 claimed = true;
 
                 GrabbableObject held = __instance.currentlyHeldObjectServer;
-                bool some = held != null;
+                bool hasItem = held != null;
                 // The null check guards the later type-name read in the report only when the rules
                 // never reject an empty hand.
-                string reject = ItemRules.CheckDespawnHeld(some, some && IsVanilla(held), held is KeyItem);
+                string reject = ItemRules.CheckDespawnHeld(hasItem, hasItem && IsVanilla(held), held is KeyItem);
                 if (reject != null)
                 { Offenders.Report(sender, reject, $"DespawnHeldObject item={held.GetType().Name}"); return false; }
                 return true;
@@ -100,10 +100,10 @@ namespace LethalGuardPlus.AntiGrief
                 else if (__instance.ItemSlots != null && itemSlot >= 0 && itemSlot < __instance.ItemSlots.Length)
                     item = __instance.ItemSlots[itemSlot];
 
-                bool some = item != null;
+                bool hasItem = item != null;
                 // Ammo is passed separately, as its destruction is ruled differently from other
                 // items.
-                string reject = ItemRules.CheckDestroySlot(some, some && IsVanilla(item), item is GunAmmo);
+                string reject = ItemRules.CheckDestroySlot(hasItem, hasItem && IsVanilla(item), item is GunAmmo);
                 if (reject != null)
                 { Offenders.Report(sender, reject, $"DestroyItemInSlot slot={itemSlot} item={item.GetType().Name}"); return false; }
                 return true;

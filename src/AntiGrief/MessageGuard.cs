@@ -5,7 +5,6 @@ using HarmonyLib;
 using LethalGuardPlus.Rules;
 using Unity.Netcode;
 using UnityEngine;
-using MessageType = LethalGuardPlus.Rules.MessageKind;
 
 namespace LethalGuardPlus.AntiGrief {
     /// <summary>Watches every inbound message dispatch on the host. It checks
@@ -96,10 +95,10 @@ namespace LethalGuardPlus.AntiGrief {
                     return true;
                 }
                 RemoteSender = senderId;
-                MessageType kind = KindOf(__instance, __args[0]);
+                MessageKind kind = KindOf(__instance, __args[0]);
                 // Connection checks run before the MessageGuard toggle, so they apply even when it
                 // is off. Unknown kinds skip them.
-                if (_connectionRequest != null && kind != MessageType.Unknown
+                if (_connectionRequest != null && kind != MessageKind.Unknown
                     && !CheckConnection(nm, reader, senderId, kind)) {
                     // The prefix disposes the reader itself whenever it skips the original.
                     reader.Dispose();
@@ -116,9 +115,9 @@ namespace LethalGuardPlus.AntiGrief {
                 int now = Environment.TickCount;
                 string reason = null;
                 string detail = null;
-                if (kind == MessageType.ServerRpc) {
+                if (kind == MessageKind.ServerRpc) {
                     reason = CheckRpc(nm, reader, out detail, out size);
-                } else if (kind == MessageType.Custom) {
+                } else if (kind == MessageKind.Custom) {
                     reason = MessageRules.Check(kind, size, 0ul, true, NetMessageMaxBytes);
                     detail = $"{size} bytes (limit {NetMessageMaxBytes})";
                 }
@@ -153,8 +152,8 @@ namespace LethalGuardPlus.AntiGrief {
         /// are neither connected nor pending, proxy messages with a bad target
         /// count, and oversized or malformed connection requests.</summary>
         private static bool CheckConnection(NetworkManager nm, FastBufferReader reader,
-                                             ulong senderId, MessageType kind) {
-            bool isRequest = kind == MessageType.ConnectionRequest;
+                                             ulong senderId, MessageKind kind) {
+            bool isRequest = kind == MessageKind.ConnectionRequest;
             // A sender that is neither connected nor pending is dropped before any other check.
             if (!ConnectionRules.AllowFromSender(nm.ConnectedClients.ContainsKey(senderId),
                                                  nm.PendingClients.ContainsKey(senderId))) {
@@ -167,7 +166,7 @@ namespace LethalGuardPlus.AntiGrief {
             int declared;
             // Reject proxy messages whose declared target count overruns the
             // message instead of letting Netcode read past it.
-            if (kind == MessageType.Proxy) {
+            if (kind == MessageKind.Proxy) {
                 // Parses a copy of the buffer from the current read position, which sits after the
                 // header.
                 if (ConnectionRules.HasBadProxyTargets(reader.ToArray(), reader.Position, out declared)) {
@@ -239,7 +238,7 @@ namespace LethalGuardPlus.AntiGrief {
             }
             // A missing SpawnManager counts as not spawned.
             spawned = nm.SpawnManager != null && nm.SpawnManager.SpawnedObjects.ContainsKey(objectId);
-            reason = MessageRules.Check(MessageType.ServerRpc, payload, objectId, spawned, NetMessageMaxBytes);
+            reason = MessageRules.Check(MessageKind.ServerRpc, payload, objectId, spawned, NetMessageMaxBytes);
             // The detail text only matters when reason is non-null. Any reason other than
             // RPC-OVERSIZE is described as not spawned.
             detail = reason == "RPC-OVERSIZE"
@@ -250,38 +249,38 @@ namespace LethalGuardPlus.AntiGrief {
 
         // ---- helpers -------------------------------------------------------
 
-        private static MessageType KindOf(object manager, object header) {
+        private static MessageKind KindOf(object manager, object header) {
             // m_ReverseTypeMap is indexed by the header's MessageType value.
             Type[] map = _reverseTypeMap.GetValue(manager) as Type[];
             if (map == null || header == null) {
-                return MessageType.Unknown;
+                return MessageKind.Unknown;
             }
             uint typeIndex = (uint) _headerType.GetValue(header);
             // The unsigned compare also turns any index outside the map into Unknown.
             if (typeIndex >= (uint) map.Length) {
-                return MessageType.Unknown;
+                return MessageKind.Unknown;
             }
             Type t = map[(int) typeIndex];
             if (t == _connectionRequest) {
-                return MessageType.ConnectionRequest;
+                return MessageKind.ConnectionRequest;
             }
             if (t == _proxy) {
-                return MessageType.Proxy;
+                return MessageKind.Proxy;
             }
             if (t == _serverRpc) {
-                return MessageType.ServerRpc;
+                return MessageKind.ServerRpc;
             }
             // Named and unnamed messages share the Custom size rule.
             if (t == _named || t == _unnamed) {
-                return MessageType.Custom;
+                return MessageKind.Custom;
             }
-            return MessageType.Other;
+            return MessageKind.Other;
         }
 
         /// <summary>Counts messages per sender and samples every 5-second
         /// window that reaches 1.25 times the per-second limit or carried a
         /// message over 8192 bytes.</summary>
-        private static void Track(ulong sender, int now, MessageType kind, int size) {
+        private static void Track(ulong sender, int now, MessageKind kind, int size) {
             if (!Windows.TryGetValue(sender, out Stats s)) {
                 Windows[sender] = s = new Stats { Start = now };
             }
@@ -299,10 +298,10 @@ namespace LethalGuardPlus.AntiGrief {
                 Windows[sender] = s = new Stats { Start = now };
             }
             s.Count++;
-            if (kind == MessageType.ServerRpc) {
+            if (kind == MessageKind.ServerRpc) {
                 s.Rpc++;
                 s.MaxRpcBytes = Math.Max(s.MaxRpcBytes, size);
-            } else if (kind == MessageType.Custom) {
+            } else if (kind == MessageKind.Custom) {
                 s.Custom++;
                 s.MaxCustomBytes = Math.Max(s.MaxCustomBytes, size);
             }

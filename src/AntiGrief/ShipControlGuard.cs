@@ -74,16 +74,16 @@ namespace LethalGuardPlus.AntiGrief {
                 // allPlayerScripts.
                 bool isDead = StartOfRound.Instance.allPlayerScripts[index].isPlayerDead;
                 ShipControl control = ControlOf(rpcName);
-                // Item1 and Item2 of the rule's limit are passed to the counter as its two limit
+                // The rule's count and window are passed to the counter as its two limit
                 // arguments.
                 var limit = ShipControlRules.Limit(control);
                 // The call is counted even when the player is dead and the request is dropped for
                 // that.
-                bool floody = Rate.Over($"{sender}:{control}",
-                    Time.realtimeSinceStartup, limit.Item1, limit.Item2);
+                bool tooMany = Rate.Over($"{sender}:{control}",
+                    Time.realtimeSinceStartup, limit.Count, limit.Window);
                 // The rules combine the death check and the rate check into one reason, or null to
                 // allow the call.
-                string reason = ShipControlRules.Check(isDead, floody);
+                string reason = ShipControlRules.Check(isDead, tooMany);
                 if (reason != null) {
                     Offenders.Report(sender, reason, $"{rpcName} hostSeesDead={isDead}");
                     return false;

@@ -114,12 +114,12 @@ namespace LethalGuardPlus.AntiGrief
         {
             // Stays false until the call is known to be remote, so an exception before that lets
             // the call through and one after blocks it.
-            bool failedOpen = false;
+            bool guarding = false;
             try
             {
                 if (!Plugin.SpawnGuard.Value || !RpcGuard.IsRemoteExecute(item, out var sender))
                     return true;
-                failedOpen = true;
+                guarding = true;
                 int instanceId = item.GetInstanceID();
                 // With no holder this is false, so an unheld item falls through to the repeat
                 // check alone.
@@ -140,7 +140,7 @@ namespace LethalGuardPlus.AntiGrief
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning("SpawnGuard " + rpcName + " failed: " + ex.Message);
-                return !failedOpen;
+                return !guarding;
             }
         }
 
@@ -180,12 +180,12 @@ namespace LethalGuardPlus.AntiGrief
         /// </summary>
         static bool KillPrefix(PlayerControllerB __instance, int playerId)
         {
-            bool failedOpen = false;
+            bool guarding = false;
             try
             {
                 if (!Plugin.SpawnGuard.Value || !RpcGuard.IsRemoteExecute(__instance, out var sender))
                     return true;
-                failedOpen = true;
+                guarding = true;
                 int own = (int)__instance.playerClientId;
                 float now = UnityEngine.Time.realtimeSinceStartup;
                 // A first kill gets an infinite gap, so the repeat rule cannot fire on it.
@@ -208,7 +208,7 @@ namespace LethalGuardPlus.AntiGrief
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning("SpawnGuard KillPlayerServerRpc failed: " + ex.Message);
-                return !failedOpen;
+                return !guarding;
             }
         }
 
@@ -237,7 +237,7 @@ namespace LethalGuardPlus.AntiGrief
         static bool EnemyAttackPrefix(NetworkBehaviour __instance, object[] __args,
             System.Reflection.MethodBase __originalMethod)
         {
-            bool failedOpen = false;
+            bool guarding = false;
             // Built before the try so the catch can still name the RPC; null parts become empty
             // text.
             string rpcName = __originalMethod?.DeclaringType?.Name + "." + __originalMethod?.Name;
@@ -245,7 +245,7 @@ namespace LethalGuardPlus.AntiGrief
             {
                 if (!Plugin.SpawnGuard.Value || !RpcGuard.IsRemoteExecute(__instance, out var sender))
                     return true;
-                failedOpen = true;
+                guarding = true;
                 // An unmapped sender cannot be compared against the target, so the call is blocked
                 // and reported.
                 if (!RpcGuard.TryGetSenderIndex(sender, out int own))
@@ -264,7 +264,7 @@ namespace LethalGuardPlus.AntiGrief
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning("SpawnGuard " + rpcName + " failed: " + ex.Message);
-                return !failedOpen;
+                return !guarding;
             }
         }
 

@@ -47,13 +47,13 @@ namespace LethalGuardPlus.AntiGrief
         /// </summary>
         static bool InUsePrefix(Terminal __instance, bool inUse)
         {
-            bool failedOpen = false;
+            bool guarding = false;
             try
             {
                 // Releasing the terminal is always allowed; only taking it is screened.
                 if (!inUse || !Plugin.TerminalGuard.Value || !RpcGuard.IsRemoteExecute(__instance, out var sender))
                     return true;
-                failedOpen = true;
+                guarding = true;
                 if (!RpcGuard.TryGetSenderIndex(sender, out var senderIndex))
                 {
                     Offenders.Report(sender, RuleNames.RpcUnknownSender,
@@ -81,18 +81,18 @@ namespace LethalGuardPlus.AntiGrief
             catch (System.Exception ex)
             {
                 Plugin.Log.LogWarning("TerminalGuard failed: " + ex.Message);
-                return !failedOpen;
+                return !guarding;
             }
         }
 
         static bool AudioPrefix(Terminal __instance, int clipIndex)
         {
-            bool failedOpen = false;
+            bool guarding = false;
             try
             {
                 if (!Plugin.TerminalGuard.Value || !RpcGuard.IsRemoteExecute(__instance, out var sender))
                     return true;
-                failedOpen = true;
+                guarding = true;
                 if (!RpcGuard.TryGetSenderIndex(sender, out _))
                 {
                     Offenders.Report(sender, RuleNames.RpcUnknownSender,
@@ -110,7 +110,7 @@ namespace LethalGuardPlus.AntiGrief
             catch (System.Exception ex)
             {
                 Plugin.Log.LogWarning("TerminalGuard audio failed: " + ex.Message);
-                return !failedOpen;
+                return !guarding;
             }
         }
 

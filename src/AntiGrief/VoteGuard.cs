@@ -35,12 +35,12 @@ namespace LethalGuardPlus.AntiGrief
         /// </summary>
         static bool VotePrefix(TimeOfDay __instance)
         {
-            bool failedOpen = false;
+            bool guarding = false;
             try
             {
                 if (!Plugin.VoteGuard.Value || !RpcGuard.IsRemoteExecute(__instance, out var sender))
                     return true;
-                failedOpen = true;
+                guarding = true;
                 // A count at zero or below means no votes are standing, so earlier voters may vote
                 // again.
                 if (__instance.votesForShipToLeaveEarly <= 0)
@@ -68,7 +68,7 @@ namespace LethalGuardPlus.AntiGrief
             catch (System.Exception ex)
             {
                 Plugin.Log.LogWarning("VoteGuard failed: " + ex.Message);
-                return !failedOpen;
+                return !guarding;
             }
         }
     }
