@@ -29,7 +29,7 @@ namespace LethalGuardPlus
         /// Important lines may use the larger cap, so kicks and certain findings still get written
         /// after ordinary lines stop.
         /// </summary>
-        static readonly SessionBudget Budget = new SessionBudget(soft: 2000000, hard: 3000000);
+        static readonly SessionBudget Budget = new SessionBudget(soft: LogRotation.MaxBytesPerSession, hard: LogRotation.HardBytesPerSession);
         class Counter { public int Pending; public long Total; public DateTime LastLog; }
         const double SummaryIntervalSec = 5.0;
 
@@ -51,7 +51,7 @@ namespace LethalGuardPlus
         {
             var lines = new List<string>
             {
-                "LethalGuard+ Beta 0.1.4",
+                $"{Plugin.Name} {Plugin.Version}",
                 $"KickLevel={Plugin.KickLevel.Value} NoticeLevel={Plugin.NoticeLevel.Value} AutoBanDuration={Plugin.AutoBanDuration.Value}",
             };
             var disabled = new List<string>();

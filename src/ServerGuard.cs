@@ -202,11 +202,11 @@ namespace LethalGuardPlus
             rule = "CLIENTSTATE-ROOM";
             // The room count is checked before the loop, so a huge count cannot make the loop run
             // long.
-            if (rooms > 32) return string.Format("{0} rooms (limit {1})", rooms, 32);
+            if (rooms > Limits.MaxRooms) return string.Format("{0} rooms (limit {1})", rooms, Limits.MaxRooms);
             for (int i = 0; i < rooms; i++)
             {
                 string room = p.Str();
-                if (room != null && room.Length > 128)
+                if (room != null && room.Length > Limits.MaxRoomNameLength)
                     return string.Format("room name is {0} characters: {1}", room.Length, Validate.Short(room));
             }
             return null;
@@ -233,7 +233,7 @@ namespace LethalGuardPlus
                 return string.Format("changing another player's rooms: peer={0} (own id={1})", peer, ownId);
 
             rule = "DELTA-ROOM";
-            if (room != null && room.Length > 128)
+            if (room != null && room.Length > Limits.MaxRoomNameLength)
                 return string.Format("room name is {0} characters: {1}", room.Length, Validate.Short(room));
             return null;
         }
@@ -245,7 +245,7 @@ namespace LethalGuardPlus
             rule = "RELAY-TARGETS";
             // The count is a single byte, so at most 255; more than 64 is refused before the ids
             // are skipped.
-            if (destinations > 64) return string.Format("{0} destinations (limit {1})", destinations, 64);
+            if (destinations > Limits.MaxRelayDestinations) return string.Format("{0} destinations (limit {1})", destinations, Limits.MaxRelayDestinations);
             for (int i = 0; i < destinations; i++)
                 p.U16();
 

@@ -43,7 +43,7 @@ namespace LethalGuardPlus
                 // that is not fully joined.
                 if (!__instance.ClientPlayerList.ContainsKey(clientId) || !manager.ConnectedClients.ContainsKey(clientId)) return;
 
-                string version = "LethalGuard+ Beta 0.1.4";
+                string version = $"{Plugin.Name} {Plugin.Version}";
                 // The buffer is sized exactly for the string and freed by the using block, so the
                 // Temp allocation never outlives this call.
                 using (var writer = new FastBufferWriter(FastBufferWriter.GetWriteSize(version, false), Allocator.Temp))

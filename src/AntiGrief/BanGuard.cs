@@ -652,7 +652,7 @@ namespace LethalGuardPlus.AntiGrief
                 clientId = player.actualClientId;
                 nameForNote = player.playerUsername;
             }
-            else if (slot == -2)
+            else if (slot == BanRules.TargetAmbiguous)
             {
                 return;
             }
@@ -660,11 +660,11 @@ namespace LethalGuardPlus.AntiGrief
             {
                 if (string.IsNullOrWhiteSpace(cmd.Target))
                 {
-                    HostNotice.Local("Commands: /kick <name>, /ban <name or SteamID> [| reason], /unban <name, SteamID or last>, /bans, /recent");
+                    HostNotice.Local(BanRules.Usage);
                     return;
                 }
                 // Passing false searches every player who left, not only the most recent ones.
-                if (Seen.Resolve(cmd.Target, false, out var seen) == -2)
+                if (Seen.Resolve(cmd.Target, false, out var seen) == BanRules.TargetAmbiguous)
                 {
                     HostNotice.Local("More than one player who left matches \"" + HostNotice.Safe(cmd.Target) + "\"; type more of the name or use /recent");
                     return;
@@ -703,7 +703,7 @@ namespace LethalGuardPlus.AntiGrief
             target = (target ?? "").Trim();
             if (target.Length == 0)
             {
-                HostNotice.Local("Commands: /kick <name>, /ban <name or SteamID> [| reason], /unban <name, SteamID or last>, /bans, /recent");
+                HostNotice.Local(BanRules.Usage);
                 return;
             }
             if (string.Equals(target, "last", StringComparison.OrdinalIgnoreCase))
@@ -729,8 +729,8 @@ namespace LethalGuardPlus.AntiGrief
             BanEntry byNote = null;
             // The ban notes are searched only when no recent player matched at all; an ambiguous
             // recent match is reported as such.
-            if (match == -1) match = BanRules.ResolveBanned(target, Bans.Values, DateTime.UtcNow, out byNote);
-            if (match == -2)
+            if (match == BanRules.TargetNotFound) match = BanRules.ResolveBanned(target, Bans.Values, DateTime.UtcNow, out byNote);
+            if (match == BanRules.TargetAmbiguous)
             {
                 HostNotice.Local("More than one player matches \"" + HostNotice.Safe(target) + "\"; type more of the name or use the SteamID");
                 return;
@@ -844,11 +844,11 @@ namespace LethalGuardPlus.AntiGrief
                     names[i] = p.playerUsername;
             }
             slot = BanRules.ResolveTarget(target, names);
-            if (slot == -2)
+            if (slot == BanRules.TargetAmbiguous)
                 HostNotice.Local("More than one player matches \"" + HostNotice.Safe(target) + "\"; type more of the name");
             else if (slot < 0 && reportNotFound)
                 HostNotice.Local(string.IsNullOrWhiteSpace(target)
-                    ? "Commands: /kick <name>, /ban <name or SteamID> [| reason], /unban <name, SteamID or last>, /bans, /recent"
+                    ? BanRules.Usage
                     : "No player matches \"" + HostNotice.Safe(target) + "\"");
             return slot >= 0;
         }

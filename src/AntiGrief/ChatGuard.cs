@@ -84,7 +84,7 @@ namespace LethalGuardPlus.AntiGrief
             // lines per window.
             if (!Rate.IsOverWindow("chat:" + sender, Environment.TickCount, max))
                 return false;
-            Offenders.Report(sender, "CHAT-RATE", $"> {max} messages in {5}s");
+            Offenders.Report(sender, "CHAT-RATE", $"> {max} messages in 5s");
             return true;
         }
 

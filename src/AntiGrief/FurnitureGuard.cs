@@ -72,11 +72,11 @@ namespace LethalGuardPlus.AntiGrief
                     Distance = Vector3.Distance(player.transform.position, newPosition),
                     IsTerminal = IsTerminal(pso, sor),
                     TerminalInsideRoom = room.Contains(newPosition),
-                    TooSoon = Rate.TooSoon(sender, Time.realtimeSinceStartup, 0.5)
+                    TooSoon = Rate.TooSoon(sender, Time.realtimeSinceStartup, Limits.MinPlaceInterval)
                 };
                 // Tilt is compared in degrees against the piece's current mesh rotation; distance
                 // is in world units from the sender's player to the new position.
-                var limits = new PlacementLimits { MaxTiltDegrees = 2f, MaxDistance = 6f };
+                var limits = new PlacementLimits { MaxTiltDegrees = Limits.MaxTiltDegrees, MaxDistance = Limits.MaxPlaceDistance };
 
                 Offenders.Sample("FURNITURE-ANGLE-SAMPLE", $"{name} tilt={input.TiltDegrees:0.000} sender={Offenders.Describe(sender)}");
                 // The terminal samples record how far the new position lies from the faces of both

@@ -96,7 +96,7 @@ namespace LethalGuardPlus.AntiGrief
 
                 GrabbableObject item = null;
                 // Slot 50 stands for the separate item-only slot, not an index in ItemSlots.
-                if (itemSlot == 50) item = __instance.ItemOnlySlot;
+                if (itemSlot == ItemRules.ItemOnlySlotIndex) item = __instance.ItemOnlySlot;
                 else if (__instance.ItemSlots != null && itemSlot >= 0 && itemSlot < __instance.ItemSlots.Length)
                     item = __instance.ItemSlots[itemSlot];
 

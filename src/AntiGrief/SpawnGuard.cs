@@ -95,7 +95,7 @@ namespace LethalGuardPlus.AntiGrief
         /// <summary>A wrapped gift can be opened once, and only by its holder.</summary>
         static bool GiftPrefix(GiftBoxItem __instance)
         {
-            return OneShot(__instance, 0, __instance?.playerHeldBy,
+            return OneShot(__instance, SpawnRules.Gift, __instance?.playerHeldBy,
                 "OpenGiftBoxServerRpc");
         }
 
@@ -107,7 +107,7 @@ namespace LethalGuardPlus.AntiGrief
             var holder = __instance == null
                 ? null
                 : MaskPreviousHolder.Invoke(__instance) ?? __instance.playerHeldBy;
-            return OneShot(__instance, 1, holder, "CreateMimicServerRpc");
+            return OneShot(__instance, SpawnRules.Mask, holder, "CreateMimicServerRpc");
         }
 
         static bool OneShot(GrabbableObject item, int kind, PlayerControllerB holder, string rpcName)

@@ -33,11 +33,11 @@ namespace LethalGuardPlus.AntiGrief
         {
             // Keys are per sender and per RPC kind, so terminal use and audio have separate
             // budgets: 8 and 20 per 5 seconds.
-            return Rate.Over(sender + ":term", Time.realtimeSinceStartup, 8, 5);
+            return Rate.Over(sender + ":term", Time.realtimeSinceStartup, TerminalRules.RateMax, TerminalRules.RateWindowSec);
         }
         static bool OverAudioRate(ulong sender)
         {
-            return Rate.Over(sender + ":termaudio", Time.realtimeSinceStartup, 20, 5);
+            return Rate.Over(sender + ":termaudio", Time.realtimeSinceStartup, TerminalRules.AudioRateMax, TerminalRules.RateWindowSec);
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace LethalGuardPlus.Rules
             found = null;
             // A target starting with "#" is refused here with -1 before any name matching.
             if (string.IsNullOrWhiteSpace(target) || target.Trim().StartsWith("#", StringComparison.Ordinal))
-                return -1;
+                return BanRules.TargetNotFound;
             var pool = new List<SeenPlayer>();
             var names = new List<string>();
             foreach (var p in _bySteam.Values)
