@@ -93,7 +93,7 @@ namespace LethalGuardPlus
             }
 
             // hand the checked packet to the original receive path
-            ((BaseServer<NfgoServer, NfgoClient, NfgoConn>)__instance).NetworkReceivedPacket(new NfgoConn(sender), data);
+            __instance.NetworkReceivedPacket(new NfgoConn(sender), data);
             // The original must not run, since it would read the stream a second time.
             return false;
         }

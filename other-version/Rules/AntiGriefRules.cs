@@ -39,9 +39,8 @@ namespace LethalGuardPlus.Rules
             Quaternion upright = newRotation * Quaternion.Inverse(meshRotation);
             Vector3 up = Vector3.Transform(Vector3.UnitY, upright);
             // atan2 of the horizontal length against the vertical component.
-            var degrees = (float)(Math.Atan2(Math.Sqrt((double)up.X * up.X + (double)up.Z * up.Z), up.Y)
-                                  * 180.0 / Math.PI);
-            return degrees;
+            return (float)(Math.Atan2(Math.Sqrt((double)up.X * up.X + (double)up.Z * up.Z), up.Y)
+                           * 180.0 / Math.PI);
         }
 
         /// <summary>

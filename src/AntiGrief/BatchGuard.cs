@@ -76,10 +76,9 @@ namespace LethalGuardPlus.AntiGrief
                 var detail = verdict == BatchVerdict.BadSize
                     ? $"message size {messageSize} in a {data.Count} byte packet"
                     : $"packet ends early ({data.Count} bytes)";
-                var networkManager = NetworkManager.Singleton;
                 // Only the server, for a remote id, reports the sender as an offender. Anywhere
                 // else the packet is only observed.
-                if (networkManager != null && networkManager.IsServer && clientId != 0UL)
+                if (manager != null && manager.IsServer && clientId != 0UL)
                 {
                     if (BanGuard.TryGetRealSteamId(clientId, out var realSteamId))
                         detail += $" realSteamId={realSteamId}";
