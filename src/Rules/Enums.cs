@@ -30,7 +30,7 @@ namespace LethalGuardPlus.Rules
         Suspect = 4,
     }
 
-    /// <summary>Which notices are sent to the host's console.</summary>
+    /// <summary>Which notices are shown in the host's local chat.</summary>
     public enum NoticeLevel
     {
         Off = 0,
@@ -52,15 +52,15 @@ namespace LethalGuardPlus.Rules
         Proxy,
     }
 
-    /// <summary>What to do with a sender who claims a blacklisted name.</summary>
+    /// <summary>What this copy does when the main release is installed too.</summary>
     internal enum DuplicateAction
     {
         None = 0,
 
-        /// <summary>Kick this sender and take the name over.</summary>
+        /// <summary>This copy runs the guards and removes the main release's patches.</summary>
         TakeOver = 1,
 
-        /// <summary>Kick this sender; the occupant keeps the name.</summary>
+        /// <summary>This copy turns itself off; the main release keeps running.</summary>
         StandDown = 2,
     }
 
@@ -72,7 +72,7 @@ namespace LethalGuardPlus.Rules
         Permanent = 2,
     }
 
-    /// <summary>How long an automatic name ban from the "ban anyway" toggle lasts.</summary>
+    /// <summary>How long an automatic ban for a second certain offence lasts.</summary>
     public enum AutoBanDuration
     {
         Session = 0,
@@ -81,11 +81,11 @@ namespace LethalGuardPlus.Rules
         Permanent = 3,
     }
 
+    /// <summary>
+    /// Outcome of checking a batched packet: sound, wrong declared size, or cut short.
+    /// </summary>
     internal enum BatchVerdict
     {
-        /// <summary>
-        /// Outcome of checking a batched packet: sound, wrong declared size, or cut short.
-        /// </summary>
         Ok = 0,
         BadSize = 1,
         Truncated = 2,

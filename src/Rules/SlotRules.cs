@@ -8,7 +8,7 @@ namespace LethalGuardPlus.Rules
     internal static class SlotRules
     {
         /// <summary>
-        /// Returns the lowest item slot index in [1, slotCount) that is not taken, -1 otherwise.
+        /// Returns the lowest player slot index in [1, slotCount) that is not taken, -1 otherwise.
         /// </summary>
         public static int FindFreeSlot(int slotCount, ICollection<int> taken)
         {

@@ -1,15 +1,15 @@
 namespace LethalGuardPlus.Rules
 {
     /// <summary>
-    /// Server validation for spawn-flow rpcs. Kinds mirror LocalChangeType in ItemGuard.cs.
+    /// Server validation for spawn-flow rpcs. The one-shot kinds are the ones SpawnGuard passes.
     /// </summary>
     internal static class SpawnRules
     {
         /// <summary>
-        /// These numbers must stay equal to LocalChangeType, or the reason names will swap.
+        /// The one-shot kinds: a gift box opened, a haunted mask put on.
         /// </summary>
-        public const int Gift = 0; // LocalChangeType.Gift
-        public const int Mask = 1; // LocalChangeType.Mask
+        public const int Gift = 0;
+        public const int Mask = 1;
         public const double KillCooldownSeconds = 2.0;
 
         /// <summary>Reason non-null when a one shot ServerSpawn with that kind must not spawn anything.</summary>

@@ -13,7 +13,7 @@ namespace LethalGuardPlus.Rules
         public const int AudioRateMax = 20;
         public const double RateWindowSec = 5;
 
-        /// <summary>Non null reason when an inUse=true ChangeUsingPlayerTerminalServerRpc should be dropped.</summary>
+        /// <summary>Non null reason when an inUse=true SetTerminalInUseServerRpc should be dropped.</summary>
         public static string CheckInUse(bool inUse, bool dead, float distance, bool overRate)
         {
             // Releasing the terminal is always allowed, so a player is never kept locked in.
@@ -29,7 +29,7 @@ namespace LethalGuardPlus.Rules
             return null;
         }
 
-        /// <summary>Non null reason when a PlaySFX/StopSFX ServerRpc should be dropped.</summary>
+        /// <summary>Non null reason when a PlayTerminalAudioServerRpc should be dropped.</summary>
         public static string CheckAudio(int clipIndex, int clipCount, bool overRate)
         {
             // The index is checked first, so an out-of-range clip is reported even when the sender
